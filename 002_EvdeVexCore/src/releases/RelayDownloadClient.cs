@@ -59,6 +59,7 @@ public static class RelayDownloadClient
         return (creds.Host, RelayEndpoint.ResolvePort(), creds.Token);
     }
 
+#if NET
     private static HttpClient CreateClient() => new(new SocketsHttpHandler
     {
         ConnectTimeout = ConnectTimeout,
@@ -69,6 +70,12 @@ public static class RelayDownloadClient
             RemoteCertificateValidationCallback = static (_, _, _, _) => true,
         },
     })
+#else
+    private static HttpClient CreateClient() => new(new HttpClientHandler
+    {
+        ServerCertificateCustomValidationCallback = static (_, _, _, _) => true,
+    })
+#endif
     {
         Timeout = TransferTimeout,
     };
@@ -99,8 +106,8 @@ public static class RelayDownloadClient
                 FileLogger.Log($"RelayDownloadClient: relay returned {(int)response.StatusCode} for {exeName} v{version} -- downloading directly instead.");
                 return false;
             }
-            await using var bodyStream = await response.Content.ReadAsStreamAsync(ct);
-            await using var file = File.Create(destPath);
+            using var bodyStream = await response.Content.ReadAsStreamAsync(ct);
+            using var file = File.Create(destPath);
             await bodyStream.CopyToAsync(file, ct);
             FileLogger.Log($"RelayDownloadClient: fetched {exeName} v{version} from the site relay at {target.Value.Host}.");
             return true;

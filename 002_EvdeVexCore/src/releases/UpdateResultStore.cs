@@ -58,7 +58,7 @@ public class UpdateResultStore
             }
             lock (Gate)
             {
-                var current = new Dictionary<string, UpdateResultEntry>(Read(), StringComparer.OrdinalIgnoreCase);
+                var current = Read().ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase);
                 current[exeName] = new UpdateResultEntry
                 {
                     Result = normalized,

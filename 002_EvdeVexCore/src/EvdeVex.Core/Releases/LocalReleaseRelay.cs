@@ -6,12 +6,14 @@ using System.Threading.Tasks;
 using EvdeVex.Core.Manifest;
 using EvdeVex.Core.Security;
 using EvdeVex.Core.Settings;
+#if NET
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+#endif
 
 namespace EvdeVex.Core.Releases;
 
@@ -21,10 +23,14 @@ namespace EvdeVex.Core.Releases;
 /// The relay is a plain Kestrel WebApplication; every request must carry this
 /// machine's relay token.
 /// </summary>
-public sealed class LocalReleaseRelay : IAsyncDisposable
+public sealed class LocalReleaseRelay
+#if NET
+    : IAsyncDisposable
+#endif
 {
     public const string RoutePrefix = "/relay/v1";
 
+#if NET
     public bool IsRunning => _app is not null;
     public int Port { get; private set; }
 
@@ -173,6 +179,7 @@ public sealed class LocalReleaseRelay : IAsyncDisposable
         && value.IndexOfAny(Path.GetInvalidFileNameChars()) < 0
         && !value.Contains("..", StringComparison.Ordinal)
         && value == Path.GetFileName(value);
+#endif
 
     const string FirewallRuleName = "EvdeVex Site Relay";
 
@@ -310,6 +317,7 @@ public sealed class LocalReleaseRelay : IAsyncDisposable
         }
     }
 
+#if NET
     public async ValueTask DisposeAsync()
     {
         var app = _app;
@@ -331,4 +339,5 @@ public sealed class LocalReleaseRelay : IAsyncDisposable
     }
 
     private WebApplication? _app;
+#endif
 }

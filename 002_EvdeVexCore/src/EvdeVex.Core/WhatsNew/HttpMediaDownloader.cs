@@ -49,8 +49,8 @@ public sealed class HttpMediaDownloader : IMediaDownloader
                 if (declared.HasValue && declared.Value != expectedBytes)
                     throw new InvalidDataException($"Content-Length {declared.Value} != declared size {expectedBytes}");
 
-                await using var src = await resp.Content.ReadAsStreamAsync(deadline.Token);
-                await using var dst = File.Create(destPath);
+                using var src = await resp.Content.ReadAsStreamAsync(deadline.Token);
+                using var dst = File.Create(destPath);
                 await CopyBoundedAsync(src, dst, expectedBytes, _idle, deadline.Token);
             }
         }
