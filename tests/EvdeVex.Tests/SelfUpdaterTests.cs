@@ -69,7 +69,7 @@ public class SelfUpdaterTests
     public async Task The_same_or_an_older_version_does_nothing()
     {
         TestHome.Reset();
-        foreach (var version in new[] { AppVersionInfo.Current, "0.0.1" })
+        foreach (var version in new[] { AppVersionInfo.Current, AppVersionInfo.Current + ".0", "0.0.1" })
         {
             using var portal = PortalOffering(version, new byte[] { 1 }, "");
             Assert.False(await SelfUpdater.TryUpdateAsync(new FastApiClient(portal.BaseUrl)));

@@ -24,13 +24,21 @@ public static class SelfUpdater
     /// </summary>
     public static async Task<bool> TryUpdateAsync(FastApiClient api, CancellationToken ct = default)
     {
-        var latest = await api.GetLatestAgentVersionAsync(ct);
+        AgentVersionDto latest;
+        try
+        {
+            latest = await api.GetLatestAgentVersionAsync(ct);
+        }
+        catch (FastApiException ex) when (ex.StatusCode == 404)
+        {
+            return false; // no agent build published
+        }
         if (latest is null || !Version.TryParse(latest.Version, out var offered))
         {
             FileLogger.Log("SelfUpdater: the portal offered no usable agent version ('" + latest?.Version + "').");
             return false;
         }
-        if (!Version.TryParse(AppVersionInfo.Current, out var current) || offered <= current)
+        if (!Version.TryParse(AppVersionInfo.Current, out var current) || Full(offered) <= Full(current))
         {
             return false;
         }
@@ -76,4 +84,7 @@ public static class SelfUpdater
         Process.Start(new ProcessStartInfo(tray) { WorkingDirectory = dir, UseShellExecute = true });
         return true;
     }
+
+    /// <summary>The version with missing parts as 0, so "1.2.0" and "1.2.0.0" compare equal.</summary>
+    private static Version Full(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 }
