@@ -125,10 +125,10 @@ public class PrerequisiteInstaller
 
     private static async Task<int> RunInstallerAsync(string installerPath, string? arguments, CancellationToken ct)
     {
+        // Shell execute: an installer that asks for elevation gets its UAC prompt, and an .msi opens in msiexec.
         using var process = Process.Start(new ProcessStartInfo(installerPath, arguments ?? "")
         {
-            UseShellExecute = false,
-            CreateNoWindow = true,
+            UseShellExecute = true,
             WorkingDirectory = Path.GetDirectoryName(installerPath)!,
         }) ?? throw new InvalidOperationException("the installer did not start");
         await process.WaitForExitAsync(ct);

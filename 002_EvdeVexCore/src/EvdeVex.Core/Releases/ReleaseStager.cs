@@ -76,7 +76,7 @@ public static class ReleaseStager
             }
 
             var actual = Sha256Hex(downloadPath);
-            if (!string.Equals(actual, release.Sha256?.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(actual, release.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 Report($"{release.ExeName} v{release.Version}: SHA-256 mismatch, not installed.");
                 failed[release.ExeName] = $"SHA-256 mismatch: expected {release.Sha256}, got {actual}";
