@@ -34,6 +34,13 @@ public sealed class LocalPortal : IDisposable
 
     public void SetJson(string path, object value) => Set(path, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value)));
 
+    /// <summary>Serves <paramref name="bytes"/> at /files/<paramref name="name"/>; returns its URL.</summary>
+    public string ServeFile(string name, byte[] bytes)
+    {
+        Set("/files/" + name, bytes);
+        return BaseUrl + "/files/" + name;
+    }
+
     public int HitsOf(string path) => Hits.TryGetValue(path, out var n) ? n : 0;
 
     private async Task ServeAsync()

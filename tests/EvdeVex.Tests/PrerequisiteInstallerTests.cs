@@ -9,7 +9,7 @@ namespace EvdeVex.Tests;
 
 public sealed class PrerequisiteInstallerTests : IDisposable
 {
-    private readonly LocalPortalListener _portal = new();
+    private readonly LocalPortal _portal = new();
     private readonly string _suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
     private readonly string? _recordedBefore = File.Exists(GenesisPaths.InstalledPrereqsPath) ? File.ReadAllText(GenesisPaths.InstalledPrereqsPath) : null;
     private readonly string _installerUrl;
@@ -41,7 +41,7 @@ public sealed class PrerequisiteInstallerTests : IDisposable
 
     private Task<PrerequisiteResult> InstallAsync(params PrerequisiteDto[] items)
     {
-        _portal.ServeJson(FastApiClient.Routes.Prerequisites, items);
+        _portal.SetJson(FastApiClient.Routes.Prerequisites, items);
         return new PrerequisiteInstaller(new FastApiClient(_portal.BaseUrl), _ => { }).InstallRequiredAsync(CancellationToken.None);
     }
 

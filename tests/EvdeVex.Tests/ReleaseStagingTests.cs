@@ -10,7 +10,7 @@ namespace EvdeVex.Tests;
 
 public sealed class ReleaseStagingTests : IDisposable
 {
-    private readonly LocalPortalListener _portal = new();
+    private readonly LocalPortal _portal = new();
     private readonly string _exe = "StagingTest" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
     public ReleaseStagingTests() => TestHome.Reset();
@@ -25,7 +25,7 @@ public sealed class ReleaseStagingTests : IDisposable
             DownloadUrl = _portal.ServeFile($"{_exe}-{version}.exe", bytes),
             Sha256 = sha256 ?? Convert.ToHexString(SHA256.Create().ComputeHash(bytes)),
         };
-        _portal.ServeJson(FastApiClient.Routes.AssignedReleases, new[] { release });
+        _portal.SetJson(FastApiClient.Routes.AssignedReleases, new[] { release });
         return release;
     }
 
