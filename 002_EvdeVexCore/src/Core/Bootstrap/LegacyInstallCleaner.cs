@@ -15,20 +15,20 @@ public static class LegacyInstallCleaner
     /// The old installer's default install folders. Best-effort probes -
     /// the guard in <see cref="Plan"/> keeps any of these guesses harmless.
     /// </summary>
-    private static readonly string[] LegacyDirs =
+    internal static readonly string[] LegacyDirs =
     {
         @"C:\GENESIS",
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GENESIS"),
     };
 
-    private static string[] OwnDirs => new[]
+    internal static string[] OwnDirs => new[]
     {
         GenesisPaths.UserBaseDir,
         GenesisPaths.BaseDir,
         GenesisPaths.InstallDir,
     };
 
-    private static readonly (Environment.SpecialFolder folder, string name)[] LegacyShortcuts =
+    internal static readonly (Environment.SpecialFolder folder, string name)[] LegacyShortcuts =
     {
         (Environment.SpecialFolder.DesktopDirectory, "GENESIS MENU.lnk"),
         (Environment.SpecialFolder.DesktopDirectory, "GENESIS TILL.lnk"),
@@ -36,7 +36,7 @@ public static class LegacyInstallCleaner
         (Environment.SpecialFolder.CommonDesktopDirectory, "GENESIS OFFLINE TILL.lnk"),
     };
 
-    private static string LegacyStartMenuGroup => Path.Combine(
+    internal static string LegacyStartMenuGroup => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),
         "Genesis");
 

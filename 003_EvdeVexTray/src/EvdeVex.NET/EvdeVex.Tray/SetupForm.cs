@@ -272,8 +272,8 @@ public class SetupForm : Form
 		using var response = await http.GetAsync(requirement.FileUrl, HttpCompletionOption.ResponseHeadersRead);
 		response.EnsureSuccessStatusCode();
 
-		await using var stream = await response.Content.ReadAsStreamAsync();
-		await using var fileStream = File.Create(destPath);
+		using var stream = await response.Content.ReadAsStreamAsync();
+		using var fileStream = File.Create(destPath);
 		await stream.CopyToAsync(fileStream);
 
 		return destPath;
@@ -502,7 +502,7 @@ public class SetupForm : Form
 			{
 				var prereqResult = await prereqInstaller.InstallRequiredAsync(CancellationToken.None);
 				var installed = prereqResult.Items.Count(i => i.Status == PrerequisiteStatus.Installed);
-				var alreadyPresent = prereqResult.Items.Count(i => i.Status == PrerequisiteStatus.AlreadyPresent);
+				var alreadyPresent = prereqResult.Items.Count(i => i.Status == PrerequisiteStatus.Present);
 				Log($"Prerequisites: {installed} installed, {alreadyPresent} already present.");
 			}
 			catch (PrerequisiteInstallException prereqEx)
@@ -605,7 +605,7 @@ public class SetupForm : Form
 				return;
 			}
 
-			if (choice == ExistingConfigChoice.OverwriteRemove)
+			if (choice == ExistingConfigChoice.BackupAndReplace)
 			{
 				var backupPath = LegacyConfigWriter.FilePath + $".bak-{DateTime.Now:yyyyMMdd-HHmmss}";
 				File.Copy(LegacyConfigWriter.FilePath, backupPath, overwrite: false);

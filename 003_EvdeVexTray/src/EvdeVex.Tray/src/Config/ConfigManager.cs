@@ -3,11 +3,4 @@ using EvdeVex.Core;
 
 namespace EvdeVex.Tray
 {
-    public enum ExistingConfigChoice
-    {
-        BackupAndReplace,
-        ReuseExisting,
-        ReplaceNoBackup,
-        Cancel
-    }
 }
