@@ -179,6 +179,8 @@ public class SetupForm : Form
 		// never block or even delay this window from appearing. The registration URL
 		// points at the Brain Portal URL entered above, not the FastApi host.
 		Shown += async (_, _) => await StartPairingAsync();
+		// A FastApi URL typed in after an unreachable one gets its pairing session then.
+		_fastApiUrlBox.Leave += async (_, _) => { if (_pairingSessionId is null) await StartPairingAsync(); };
 		FormClosed += (_, _) => _pairingTimer.Stop();
 	}
 
