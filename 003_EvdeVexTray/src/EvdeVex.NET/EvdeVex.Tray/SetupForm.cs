@@ -179,6 +179,8 @@ public class SetupForm : Form
 		// never block or even delay this window from appearing. The registration URL
 		// points at the Brain Portal URL entered above, not the FastApi host.
 		Shown += async (_, _) => await StartPairingAsync();
+		// A FastApi URL typed in after an unreachable one gets its pairing session then.
+		_fastApiUrlBox.Leave += async (_, _) => { if (_pairingSessionId is null) await StartPairingAsync(); };
 		FormClosed += (_, _) => _pairingTimer.Stop();
 	}
 
@@ -272,8 +274,8 @@ public class SetupForm : Form
 		using var response = await http.GetAsync(requirement.FileUrl, HttpCompletionOption.ResponseHeadersRead);
 		response.EnsureSuccessStatusCode();
 
-		await using var stream = await response.Content.ReadAsStreamAsync();
-		await using var fileStream = File.Create(destPath);
+		using var stream = await response.Content.ReadAsStreamAsync();
+		using var fileStream = File.Create(destPath);
 		await stream.CopyToAsync(fileStream);
 
 		return destPath;
@@ -502,7 +504,7 @@ public class SetupForm : Form
 			{
 				var prereqResult = await prereqInstaller.InstallRequiredAsync(CancellationToken.None);
 				var installed = prereqResult.Items.Count(i => i.Status == PrerequisiteStatus.Installed);
-				var alreadyPresent = prereqResult.Items.Count(i => i.Status == PrerequisiteStatus.AlreadyPresent);
+				var alreadyPresent = prereqResult.Items.Count(i => i.Status == PrerequisiteStatus.Present);
 				Log($"Prerequisites: {installed} installed, {alreadyPresent} already present.");
 			}
 			catch (PrerequisiteInstallException prereqEx)
@@ -605,7 +607,7 @@ public class SetupForm : Form
 				return;
 			}
 
-			if (choice == ExistingConfigChoice.OverwriteRemove)
+			if (choice == ExistingConfigChoice.BackupAndReplace)
 			{
 				var backupPath = LegacyConfigWriter.FilePath + $".bak-{DateTime.Now:yyyyMMdd-HHmmss}";
 				File.Copy(LegacyConfigWriter.FilePath, backupPath, overwrite: false);
