@@ -64,6 +64,10 @@ public sealed class SqlConnection : IDisposable, IAsyncDisposable
                     break;
             }
         }
+        // SQL Server puts a login with no Initial Catalog into its default database; the
+        // Genesis host logins default to GenesisCommon (see ClassicDbPickerControl).
+        if (string.IsNullOrEmpty(mysql.Database))
+            mysql.Database = "GenesisCommon";
         mysql.SslMode = MySqlSslMode.None;
         mysql.AllowUserVariables = true;
         return mysql.ConnectionString;
