@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using EvdeVex.Core.Api;
 using Xunit;
 
@@ -11,8 +8,10 @@ public class FastApiClientTests
     [Fact]
     public async Task Calls_after_GetTokenAsync_carry_the_bearer_token()
     {
-        using var portal = new LocalPortal((200, "{\"access_token\":\"tok-1\"}"), (200, "{\"co\":\"01\",\"branch\":\"002\"}"));
-        var client = new FastApiClient(portal.Url);
+        using var portal = new LocalPortal();
+        portal.SetJson(FastApiClient.Routes.Token, "{\"access_token\":\"tok-1\"}");
+        portal.SetJson(FastApiClient.Routes.Scope, "{\"co\":\"01\",\"branch\":\"002\"}");
+        var client = new FastApiClient(portal.BaseUrl);
 
         await client.GetTokenAsync("cred-1", "secret-1");
         var scope = await client.GetScopeAsync();
@@ -24,53 +23,21 @@ public class FastApiClientTests
     [Fact]
     public async Task DbConfig_none_registered_reads_as_null()
     {
-        using var portal = new LocalPortal((404, "{\"detail\":\"No DB config registered for this customer\"}"));
+        using var portal = new LocalPortal();
+        portal.SetJson(FastApiClient.Routes.DbConfig, "{\"detail\":\"No DB config registered for this customer\"}", 404);
 
-        Assert.Null(await new FastApiClient(portal.Url).GetDbConfigAsync());
+        Assert.Null(await new FastApiClient(portal.BaseUrl).GetDbConfigAsync());
     }
 
     [Fact]
     public async Task A_refused_call_throws_with_the_portals_message()
     {
-        using var portal = new LocalPortal((401, "{\"detail\":\"Invalid client credentials\"}"));
+        using var portal = new LocalPortal();
+        portal.SetJson(FastApiClient.Routes.Token, "{\"detail\":\"Invalid client credentials\"}", 401);
 
-        var ex = await Assert.ThrowsAsync<FastApiException>(() => new FastApiClient(portal.Url).GetTokenAsync("cred-1", "wrong"));
+        var ex = await Assert.ThrowsAsync<FastApiException>(() => new FastApiClient(portal.BaseUrl).GetTokenAsync("cred-1", "wrong"));
 
         Assert.Equal(401, ex.StatusCode);
         Assert.Contains("Invalid client credentials", ex.Message);
-    }
-
-    /// <summary>Answers each request with the next reply and keeps "METHOD path Authorization" of each.</summary>
-    private sealed class LocalPortal : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public LocalPortal(params (int Status, string Body)[] replies)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                foreach (var (status, body) in replies)
-                {
-                    var context = await _listener.GetContextAsync();
-                    Requests.Add($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {context.Request.Headers["Authorization"]}");
-                    var bytes = Encoding.UTF8.GetBytes(body);
-                    context.Response.StatusCode = status;
-                    context.Response.ContentType = "application/json";
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            });
-        }
-
-        public string Url { get; }
-        public List<string> Requests { get; } = new();
-
-        public void Dispose() => _listener.Close();
     }
 }

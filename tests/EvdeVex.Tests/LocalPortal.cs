@@ -16,6 +16,8 @@ public sealed class LocalPortal : IDisposable
     private readonly ConcurrentDictionary<string, (int Status, byte[] Body)> _routes = new();
 
     public ConcurrentDictionary<string, int> Hits { get; } = new();
+    /// <summary>"METHOD path Authorization" of each request, in order.</summary>
+    public ConcurrentQueue<string> Requests { get; } = new();
     public string BaseUrl { get; }
 
     public LocalPortal()
@@ -33,6 +35,8 @@ public sealed class LocalPortal : IDisposable
     public void Set(string path, byte[] body, int status = 200) => _routes[path] = (status, body);
 
     public void SetJson(string path, object value) => Set(path, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value)));
+
+    public void SetJson(string path, string json, int status = 200) => Set(path, Encoding.UTF8.GetBytes(json), status);
 
     /// <summary>Serves <paramref name="bytes"/> at /files/<paramref name="name"/>; returns its URL.</summary>
     public string ServeFile(string name, byte[] bytes)
@@ -52,6 +56,7 @@ public sealed class LocalPortal : IDisposable
             catch { return; }
             var path = context.Request.Url!.AbsolutePath;
             Hits.AddOrUpdate(path, 1, (_, n) => n + 1);
+            Requests.Enqueue($"{context.Request.HttpMethod} {path} {context.Request.Headers["Authorization"]}");
             var (status, body) = _routes.TryGetValue(path, out var route) ? route : (404, Array.Empty<byte>());
             context.Response.StatusCode = status;
             context.Response.ContentLength64 = body.Length;

@@ -17,48 +17,18 @@ public class SetupFormTests
     const string ExeName = "genTrayTest";
     static readonly byte[] AppBytes = Encoding.ASCII.GetBytes("MZ tray test app");
 
-    /// <summary>The portal routes the Install button calls, answered by a local HttpListener.</summary>
-    sealed class Portal : IDisposable
+    /// <summary>The portal routes the Install button calls, answered by the local test portal.</summary>
+    static LocalPortal Portal()
     {
-        readonly HttpListener _listener = new();
-        public string Url { get; }
-
-        public Portal()
-        {
-            var port = new Random().Next(20000, 40000);
-            Url = $"http://127.0.0.1:{port}";
-            _listener.Prefixes.Add(Url + "/");
-            _listener.Start();
-            _ = Task.Run(Serve);
-        }
-
-        async Task Serve()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); } catch { return; }
-                var sha = BitConverter.ToString(SHA256.Create().ComputeHash(AppBytes)).Replace("-", "");
-                (int status, byte[] body) = ctx.Request.Url!.AbsolutePath switch
-                {
-                    "/machines/enroll" => (200, Json("{\"credential_id\":\"cred-1\",\"client_secret\":\"secret-1\"}")),
-                    "/auth/token" => (200, Json("{\"access_token\":\"tok\"}")),
-                    "/releases/db-config" => (200, Json("{\"local_mode\":\"UseExisting\",\"local_host\":\"127.0.0.1\",\"local_user\":\"evdevex\",\"local_password\":\"evdevex\",\"local_db_name\":\"evdevex_tray_test\"}")),
-                    "/prerequisites" => (200, Json("[]")),
-                    "/releases/assigned" => (200, Json($"[{{\"exe_name\":\"{ExeName}\",\"version\":\"1.0\",\"download_url\":\"{Url}/files/app.exe\",\"sha256\":\"{sha}\"}}]")),
-                    "/files/app.exe" => (200, AppBytes),
-                    "/machines/me/scope" => (200, Json("{\"co\":\"01\",\"branch\":\"B1\"}")),
-                    _ => (404, Json("{\"detail\":\"not here\"}")),
-                };
-                ctx.Response.StatusCode = status;
-                await ctx.Response.OutputStream.WriteAsync(body, 0, body.Length);
-                ctx.Response.Close();
-            }
-        }
-
-        static byte[] Json(string text) => Encoding.UTF8.GetBytes(text);
-
-        public void Dispose() => _listener.Close();
+        var portal = new LocalPortal();
+        var sha = BitConverter.ToString(SHA256.Create().ComputeHash(AppBytes)).Replace("-", "");
+        portal.SetJson("/machines/enroll", "{\"credential_id\":\"cred-1\",\"client_secret\":\"secret-1\"}");
+        portal.SetJson("/auth/token", "{\"access_token\":\"tok\"}");
+        portal.SetJson("/releases/db-config", "{\"local_mode\":\"UseExisting\",\"local_host\":\"127.0.0.1\",\"local_user\":\"evdevex\",\"local_password\":\"evdevex\",\"local_db_name\":\"evdevex_tray_test\"}");
+        portal.SetJson("/prerequisites", "[]");
+        portal.SetJson("/releases/assigned", $"[{{\"exe_name\":\"{ExeName}\",\"version\":\"1.0\",\"download_url\":\"{portal.ServeFile("app.exe", AppBytes)}\",\"sha256\":\"{sha}\"}}]");
+        portal.SetJson("/machines/me/scope", "{\"co\":\"01\",\"branch\":\"B1\"}");
+        return portal;
     }
 
     /// <summary>
@@ -116,12 +86,12 @@ public class SetupFormTests
     public void Install_enrolls_stages_the_assigned_release_and_writes_the_cnf()
     {
         StartIn();
-        using var portal = new Portal();
+        using var portal = Portal();
 
-        Assert.True(RunInstall(portal.Url));
+        Assert.True(RunInstall(portal.BaseUrl));
 
         Assert.Equal("cred-1", SecretStore.Load()!.CredentialId);
-        Assert.Equal(portal.Url, LocalSettingsStore.Load()!.HostUrl);
+        Assert.Equal(portal.BaseUrl, LocalSettingsStore.Load()!.HostUrl);
         Assert.Contains(ManifestStore.Read(), r => r.ExeName == ExeName && r.Version == "1.0");
         Assert.Equal(AppBytes, File.ReadAllBytes(GenesisPaths.ExecutablePath(ExeName)));
         var local = GenesisConfigFile.Read(LegacyConfigWriter.FilePath).Single(s => s.Name == "Local");
@@ -133,7 +103,7 @@ public class SetupFormTests
     public void Existing_cnf_is_backed_up_and_replaced_kept_or_replaced_without_backup()
     {
         var work = StartIn();
-        using var portal = new Portal();
+        using var portal = Portal();
         var cnfDir = Path.GetDirectoryName(LegacyConfigWriter.FilePath)!;
         int Backups() => Directory.GetFiles(cnfDir, "MSHelp16.cnf.bak-*").Length;
         void PutOld()
@@ -144,16 +114,16 @@ public class SetupFormTests
         bool IsOld() => File.ReadAllText(LegacyConfigWriter.FilePath).Contains("old-host");
 
         PutOld();
-        Assert.True(RunInstall(portal.Url, "Reuse Existing"));
+        Assert.True(RunInstall(portal.BaseUrl, "Reuse Existing"));
         Assert.True(IsOld());
         Assert.Equal(0, Backups());
 
-        Assert.True(RunInstall(portal.Url, "Backup"));
+        Assert.True(RunInstall(portal.BaseUrl, "Backup"));
         Assert.False(IsOld());
         Assert.Equal(1, Backups());
 
         PutOld();
-        Assert.True(RunInstall(portal.Url, "Replace (no backup)"));
+        Assert.True(RunInstall(portal.BaseUrl, "Replace (no backup)"));
         Assert.False(IsOld());
         Assert.Equal(1, Backups());
     }
