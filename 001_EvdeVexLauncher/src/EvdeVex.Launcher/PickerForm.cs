@@ -8,7 +8,7 @@ using EvdeVex.Core.WhatsNew;
 
 namespace EvdeVex.Launcher;
 
-public class PickerForm : Form
+public partial class PickerForm : Form
 {
     private const double WhatsNewPulseDurationMs = 6000;
     private const double WhatsNewPulsePeriodMs = 1200;

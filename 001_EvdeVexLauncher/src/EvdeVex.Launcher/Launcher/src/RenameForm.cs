@@ -11,7 +11,7 @@ public class RenameForm : Form
     public RenameForm(string currentName)
     {
         Text = "Rename";
-        Width = 340;
+        Width = 380;
         Height = 150;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
