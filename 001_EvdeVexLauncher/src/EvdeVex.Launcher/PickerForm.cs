@@ -349,6 +349,7 @@ public partial class PickerForm : Form
             }
         };
         refreshTimer.Start();
+        Disposed += (_, _) => refreshTimer.Dispose(); // a closed picker stops polling
         Activated += (_, _) =>
         {
             TrayKeeper.Check();
