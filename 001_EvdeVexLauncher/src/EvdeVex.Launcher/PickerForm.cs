@@ -8,7 +8,7 @@ using EvdeVex.Core.WhatsNew;
 
 namespace EvdeVex.Launcher;
 
-public class PickerForm : Form
+public partial class PickerForm : Form
 {
     private const double WhatsNewPulseDurationMs = 6000;
     private const double WhatsNewPulsePeriodMs = 1200;
@@ -349,6 +349,7 @@ public class PickerForm : Form
             }
         };
         refreshTimer.Start();
+        Disposed += (_, _) => refreshTimer.Dispose(); // a closed picker stops polling
         Activated += (_, _) =>
         {
             TrayKeeper.Check();
