@@ -15,6 +15,7 @@ public class TrayContext : ApplicationContext
     private readonly Control _uiThread;
 
     private SetupForm? _setupForm;
+    private TrayAgent? _agent;
 
     public TrayContext()
     {
@@ -60,10 +61,14 @@ public class TrayContext : ApplicationContext
     private void StartBackground()
     {
         FileLogger.Log("EvdeVexTray: background work starting.");
+        _agent?.Dispose();
+        _agent = new TrayAgent(_notifyIcon, _uiThread, ShowSetup, Exit);
+        _ = Task.Run(_agent.StartAsync);
     }
 
     private void Exit()
     {
+        _agent?.Dispose();
         _notifyIcon.Visible = false;
         _notifyIcon.Dispose();
         _uiThread.Dispose();
