@@ -107,7 +107,7 @@ public class LauncherCommands
 
     private void Rollback()
     {
-        var rolledBack = ReleasePromoter.RollbackToPrevious(FileLogger.Log);
+        var rolledBack = ReleasePromoter.RollbackToPrevious();
         _agent.ShowBalloon("Rollback", rolledBack ? "The previous version is back." : "There is no previous version to go back to.", rolledBack ? ToolTipIcon.Info : ToolTipIcon.Warning);
     }
 

@@ -169,7 +169,7 @@ public sealed class TrayAgent : IDisposable
         await _syncGate.WaitAsync();
         try
         {
-            var prerequisites = await new PrerequisiteInstaller(Api, FileLogger.Log).InstallRequiredAsync(_lifetime.Token);
+            var prerequisites = await new PrerequisiteInstaller(Api, _ => { }).InstallRequiredAsync(_lifetime.Token);
             var releases = await ReleaseStager.StageAsync(Api, _ => { }, _lifetime.Token);
             return $"Prerequisites {(prerequisites.AllSucceeded ? "OK" : "had failures")}; {releases.Staged.Count} app(s) staged ({releases.NewCount} new, {releases.UpdatedCount} updated).";
         }
