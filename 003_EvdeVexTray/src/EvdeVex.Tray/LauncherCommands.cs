@@ -39,8 +39,8 @@ public class LauncherCommands
                 case "ReportIssue": await ReportIssueAsync(); break;
                 case "ClassicRegistration": new ClassicRegistrationForm(LegacyConfigWriter.FilePath).ShowDialog(); break;
                 case "ReRunSetup": _showSetup(); break;
-                case "Repair": _agent.ShowBalloon("Repair finished", await _agent.RepairAsync(), ToolTipIcon.Info); break;
-                case "ForceFreshDownload": await _agent.SyncAsync(bypassRelay: true); break;
+                case "Repair": _agent.ShowBalloon("Repair finished", await Task.Run(_agent.RepairAsync), ToolTipIcon.Info); break;
+                case "ForceFreshDownload": await Task.Run(() => _agent.SyncAsync(bypassRelay: true)); break;
                 case "ChangeRole": ChangeRole(); break;
                 case "Rollback": Rollback(); break;
                 case "EditConfig": Start("notepad.exe", Quote(LegacyConfigWriter.FilePath)); break;

@@ -218,7 +218,7 @@ public sealed class TrayAgent : IDisposable
     private async Task PollFlagsAsync()
     {
         if (TakeFlag(GenesisPaths.RefreshRequestPath) is not null)
-            _ = SyncAsync();
+            _ = Task.Run(() => SyncAsync());
         if (_commandRunning || TakeFlag(GenesisPaths.LauncherCommandPath) is not { } command)
             return;
         _commandRunning = true;
