@@ -44,7 +44,8 @@ public class Machine
     public string? InternalIp { get; set; }
     public string CredentialId { get; set; } = "";
     public string ClientSecret { get; set; } = "";
-    public string? AccessToken { get; set; }
+    /// <summary>Tokens issued since the last credential: each stays valid, as the portal's signed tokens do.</summary>
+    public List<string> AccessTokens { get; set; } = new();
     public string? OtpCode { get; set; }
     public DateTimeOffset? OtpExpiresAt { get; set; }
 }

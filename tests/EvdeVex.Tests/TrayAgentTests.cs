@@ -48,8 +48,10 @@ public class TrayAgentTests
         });
         try
         {
+            var signIns = tray.Portal.Count("POST /auth/token");
             tray.Sync();
             Assert.False(File.Exists(GenesisPaths.RefreshRequestPath));
+            Assert.Equal(signIns + 1, tray.Portal.Count("POST /auth/token")); // each sync signs in again
             Assert.Equal("2.0", ManifestStore.Read().Single(r => r.ExeName == "TrayTestApp").Version);
             Assert.Equal(exe, File.ReadAllBytes(GenesisPaths.ExecutablePath("TrayTestApp")));
             Assert.Equal(2, tray.Portal.Count("POST /machines/installed-apps"));

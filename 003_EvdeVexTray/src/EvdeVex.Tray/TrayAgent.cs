@@ -79,8 +79,7 @@ public sealed class TrayAgent : IDisposable
     {
         try
         {
-            var credential = SecretStore.Load() ?? throw new InvalidOperationException("no stored credential");
-            await Api.GetTokenAsync(credential.CredentialId, credential.ClientSecret, _lifetime.Token);
+            await SignInAsync(_lifetime.Token);
             var scope = await Api.GetScopeAsync(_lifetime.Token);
             var amqp = new AmqpClient();
             amqp.ConnectionStateChanged += (_, state) => CommsState = state;
@@ -97,6 +96,13 @@ public sealed class TrayAgent : IDisposable
         {
             FileLogger.Log($"TrayAgent: could not connect to the portal and broker (retried on the next sync): {ex.Message}");
         }
+    }
+
+    /// <summary>A fresh token from the stored credential, so an expired one never stops the sync.</summary>
+    private async Task SignInAsync(CancellationToken ct)
+    {
+        var credential = SecretStore.Load() ?? throw new InvalidOperationException("no stored credential");
+        await Api.GetTokenAsync(credential.CredentialId, credential.ClientSecret, ct);
     }
 
     private void OnNotificationReceived(object? sender, NotificationMessageDto notification)
@@ -140,6 +146,8 @@ public sealed class TrayAgent : IDisposable
         {
             if (_amqp is null)
                 await ConnectAsync();
+            else
+                await Step("token", SignInAsync);
             await Step("relay token", async ct =>
             {
                 var relay = await Api.GetRelayTokenAsync(ct);
