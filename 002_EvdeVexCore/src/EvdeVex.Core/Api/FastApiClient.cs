@@ -141,9 +141,7 @@ public class FastApiClient
     /// <summary>Downloads a file the portal named by URL (a release, installer, medium or agent zip).</summary>
     public async Task DownloadFileAsync(string url, string destPath, CancellationToken ct = default)
     {
-        using var request = new HttpRequestMessage(HttpMethod.Get, url);
-        if (!string.IsNullOrEmpty(_accessToken))
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
+        using var request = NewRequest(HttpMethod.Get, url);
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         if (!response.IsSuccessStatusCode)
             throw new FastApiException((int)response.StatusCode, $"GET {url} failed: {(int)response.StatusCode} {response.ReasonPhrase}");
@@ -178,11 +176,19 @@ public class FastApiClient
         SendContentAsync<T>(method, route,
             body is null ? null : new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json"), ct);
 
-    private async Task<T> SendContentAsync<T>(HttpMethod method, string route, HttpContent? content, CancellationToken ct)
+    /// <summary>A request carrying the bearer token once <see cref="GetTokenAsync"/> has run.</summary>
+    private HttpRequestMessage NewRequest(HttpMethod method, string url)
     {
-        using var request = new HttpRequestMessage(method, _baseUrl + route) { Content = content };
+        var request = new HttpRequestMessage(method, url);
         if (!string.IsNullOrEmpty(_accessToken))
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _accessToken);
+        return request;
+    }
+
+    private async Task<T> SendContentAsync<T>(HttpMethod method, string route, HttpContent? content, CancellationToken ct)
+    {
+        using var request = NewRequest(method, _baseUrl + route);
+        request.Content = content;
         using var response = await _http.SendAsync(request, ct);
         var text = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)

@@ -22,8 +22,9 @@ public static class ManifestStore
         }
     }
 
-    public static void Write(List<StagedRelease> releases)
+    /// <summary>Writes manifest.json, or the manifest at <paramref name="path"/> (the one kept with Apps/Previous).</summary>
+    public static void Write(List<StagedRelease> releases, string? path = null)
     {
-        AtomicFile.WriteAllText(GenesisPaths.ManifestPath, JsonSerializer.Serialize(releases, new JsonSerializerOptions { WriteIndented = true }));
+        AtomicFile.WriteAllText(path ?? GenesisPaths.ManifestPath, JsonSerializer.Serialize(releases, new JsonSerializerOptions { WriteIndented = true }));
     }
 }

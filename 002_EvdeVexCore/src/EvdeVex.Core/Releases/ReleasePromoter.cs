@@ -41,7 +41,7 @@ public static class ReleasePromoter
                 Directory.Delete(GenesisPaths.PreviousAppsDir, recursive: true);
             }
             Directory.CreateDirectory(GenesisPaths.PreviousAppsDir);
-            AtomicFile.WriteAllText(PreviousManifestPath, JsonSerializer.Serialize(manifestBefore, new JsonSerializerOptions { WriteIndented = true }));
+            ManifestStore.Write(manifestBefore, PreviousManifestPath);
         }
 
         foreach (var exe in exeNames)
@@ -112,7 +112,7 @@ public static class ReleasePromoter
         {
             release.AutoStart = autoStart.Contains(release.ExeName);
         }
-        AtomicFile.WriteAllText(PreviousManifestPath, JsonSerializer.Serialize(currentManifest, new JsonSerializerOptions { WriteIndented = true }));
+        ManifestStore.Write(currentManifest, PreviousManifestPath);
         ManifestStore.Write(previousManifest);
         Report($"Rollback: {previousExes.Length} app(s) back at their previous version.");
         return true;
