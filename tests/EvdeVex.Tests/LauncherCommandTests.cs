@@ -1,5 +1,8 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Windows.Forms;
 using EvdeVex.Core;
 using EvdeVex.Core.Bootstrap;
@@ -80,6 +83,32 @@ public class LauncherCommandTests
         tray.Start();
         tray.Command("Repair", () => tray.Portal.Count("GET /releases/assigned") == 2);
         Assert.Equal(1, tray.Portal.Count("GET /prerequisites"));
+    }
+
+    [Fact]
+    public void Repair_StagesReleasesPastAFailedPrerequisiteAndNamesIt()
+    {
+        using var tray = new TestTray();
+        tray.Start();
+        var exe = Encoding.UTF8.GetBytes("MZ repair test app");
+        tray.Portal.Files["/files/broken-setup.exe"] = Encoding.UTF8.GetBytes("not a program");
+        tray.Portal.Files["/files/TrayRepairApp.exe"] = exe;
+        tray.Portal.Replies["GET /prerequisites"] = JsonSerializer.Serialize(new[] { new { key = "broken", display_name = "Broken Runtime", download_url = tray.Portal.Url + "/files/broken-setup.exe" } });
+        tray.Portal.Replies["GET /releases/assigned"] = JsonSerializer.Serialize(new[]
+        {
+            new { exe_name = "TrayRepairApp", version = "3.0", download_url = tray.Portal.Url + "/files/TrayRepairApp.exe", sha256 = Convert.ToHexString(SHA256.HashData(exe)) },
+        });
+        try
+        {
+            tray.Command("Repair", () => tray.Dialogs.Count == 1);
+            Assert.StartsWith("BalloonWindow: Prerequisites had failures; 1 app(s) staged (1 new, 0 updated).", tray.Dialogs[0]);
+            Assert.Contains("- Broken Runtime: ", tray.Dialogs[0]);
+            Assert.Equal("3.0", ManifestStore.Read().Single(r => r.ExeName == "TrayRepairApp").Version);
+        }
+        finally
+        {
+            File.Delete(GenesisPaths.ExecutablePath("TrayRepairApp"));
+        }
     }
 
     [Fact]
@@ -182,13 +211,14 @@ public class LauncherCommandTests
     }
 
     [Fact]
-    public void Uninstall_RemovesTheEnrollmentAndExits()
+    public void Uninstall_RemovesTheEnrollmentAndExitsForGood()
     {
         using var tray = new TestTray();
         tray.Start();
         tray.Command("Uninstall", () => tray.Exited);
         Assert.Null(SecretStore.Load());
         Assert.Null(LocalSettingsStore.Load());
+        Assert.True(TrayWatchdog.IsStoppedByUser()); // the Launcher's watchdog leaves it stopped
     }
 
     [Fact]
@@ -201,7 +231,7 @@ public class LauncherCommandTests
     }
 
     [Fact]
-    public void TrayMenu_OpensTheInboxAndExits()
+    public void TrayMenu_OpensTheInboxAndExitsForGood()
     {
         using var tray = new TestTray();
         tray.Start();
@@ -212,6 +242,7 @@ public class LauncherCommandTests
         Assert.StartsWith("InboxForm", tray.Dialogs[0]);
         menu["Exit"].PerformClick();
         Assert.True(tray.Exited);
+        Assert.True(TrayWatchdog.IsStoppedByUser());
     }
 
     private static IEnumerable<Control> All(Control parent) =>

@@ -64,6 +64,23 @@ public class TrayAgentTests
     }
 
     [Fact]
+    public void UninstallWhileRunning_EndsTheNextSyncAtSignIn()
+    {
+        using var tray = new TestTray();
+        tray.Start();
+        var assigned = tray.Portal.Count("GET /releases/assigned");
+        TrayUninstaller.Run(); // what `EvdeVex.Tray.exe --uninstall` runs
+        File.WriteAllText(GenesisPaths.RefreshRequestPath, DateTime.UtcNow.ToString("O"));
+        tray.Pump(() => File.ReadAllText(GenesisPaths.LogFilePath).Contains("sync step 'token' failed: no stored credential"));
+        var later = DateTime.UtcNow.AddSeconds(2);
+        tray.Pump(() => DateTime.UtcNow > later);
+
+        Assert.Equal(assigned, tray.Portal.Count("GET /releases/assigned"));
+        Assert.False(File.Exists(GenesisPaths.RelayTokenPath));
+        Assert.Single(File.ReadAllLines(GenesisPaths.LogFilePath), line => line.Contains("removed " + GenesisPaths.RelayTokenPath));
+    }
+
+    [Fact]
     public void Notification_LandsInTheInbox()
     {
         using var tray = new TestTray();

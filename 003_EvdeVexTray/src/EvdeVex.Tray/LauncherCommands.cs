@@ -46,7 +46,7 @@ public class LauncherCommands
                 case "EditConfig": Start("notepad.exe", Quote(LegacyConfigWriter.FilePath)); break;
                 case "SelectAutostart": SelectAutostart(); break;
                 case "HeidiSql": StartHeidiSql(); break;
-                case "Uninstall": TrayUninstaller.Run(FileLogger.Log); _exit(); break;
+                case "Uninstall": TrayUninstaller.Run(); TrayWatchdog.MarkStoppedByUser(); _exit(); break;
                 case "Exit": TrayWatchdog.MarkStoppedByUser(); _exit(); break;
                 default: FileLogger.Log($"LauncherCommands: unknown command '{command}', dropped."); break;
             }

@@ -16,7 +16,7 @@ static class Program
 
         if (args.Contains("--uninstall", StringComparer.OrdinalIgnoreCase))
         {
-            TrayUninstaller.Run(FileLogger.Log);
+            TrayUninstaller.Run();
             return;
         }
 

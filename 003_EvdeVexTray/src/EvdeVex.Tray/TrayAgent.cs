@@ -135,7 +135,8 @@ public sealed class TrayAgent : IDisposable
     /// <summary>
     /// One sync cycle, one at a time: relay token, releases, heartbeat with the installed-apps
     /// report when it changed, What's New, self-update. A failing step is logged and the next
-    /// still runs. With <paramref name="bypassRelay"/> the downloads skip the site relay.
+    /// still runs; a failed sign-in ends the cycle. With <paramref name="bypassRelay"/> the
+    /// downloads skip the site relay.
     /// </summary>
     public async Task SyncAsync(bool bypassRelay = false)
     {
@@ -144,10 +145,11 @@ public sealed class TrayAgent : IDisposable
             RelayDownloadClient.BeginBypassCycle();
         try
         {
+            // No token from the stored credential (uninstalled, say): the other steps would run on a stale one.
+            if (!await Step("token", SignInAsync))
+                return;
             if (_amqp is null)
                 await ConnectAsync();
-            else
-                await Step("token", SignInAsync);
             await Step("relay token", async ct =>
             {
                 var relay = await Api.GetRelayTokenAsync(ct);
@@ -171,15 +173,21 @@ public sealed class TrayAgent : IDisposable
         }
     }
 
-    /// <summary>The Repair command: prerequisites, then releases, inside the sync gate.</summary>
+    /// <summary>
+    /// The Repair command: prerequisites, then releases, inside the sync gate. Failed
+    /// prerequisites don't stop the releases, as in Setup; the reply names them.
+    /// </summary>
     public async Task<string> RepairAsync()
     {
         await _syncGate.WaitAsync();
         try
         {
-            var prerequisites = await new PrerequisiteInstaller(Api, _ => { }).InstallRequiredAsync(_lifetime.Token);
+            await SignInAsync(_lifetime.Token);
+            PrerequisiteInstallException? failed = null;
+            try { await new PrerequisiteInstaller(Api, _ => { }).InstallRequiredAsync(_lifetime.Token); }
+            catch (PrerequisiteInstallException ex) { failed = ex; }
             var releases = await ReleaseStager.StageAsync(Api, _ => { }, _lifetime.Token);
-            return $"Prerequisites {(prerequisites.AllSucceeded ? "OK" : "had failures")}; {releases.Staged.Count} app(s) staged ({releases.NewCount} new, {releases.UpdatedCount} updated).";
+            return $"Prerequisites {(failed is null ? "OK" : "had failures")}; {releases.Staged.Count} app(s) staged ({releases.NewCount} new, {releases.UpdatedCount} updated).{(failed is null ? "" : "\n" + failed.Message)}";
         }
         finally
         {
@@ -187,15 +195,17 @@ public sealed class TrayAgent : IDisposable
         }
     }
 
-    private async Task Step(string name, Func<CancellationToken, Task> step)
+    private async Task<bool> Step(string name, Func<CancellationToken, Task> step)
     {
         try
         {
             await step(_lifetime.Token);
+            return true;
         }
         catch (Exception ex)
         {
             FileLogger.Log($"TrayAgent: sync step '{name}' failed: {ex.Message}");
+            return false;
         }
     }
 

@@ -1,4 +1,5 @@
 using EvdeVex.Core;
+using EvdeVex.Core.Bootstrap;
 using EvdeVex.Core.Security;
 
 namespace EvdeVex.Tray;
@@ -24,7 +25,7 @@ public class TrayContext : ApplicationContext
 
         var menu = new ContextMenuStrip();
         menu.Items.Add("Inbox", null, (_, _) => new InboxForm().Show());
-        menu.Items.Add("Exit", null, (_, _) => Exit());
+        menu.Items.Add("Exit", null, (_, _) => { TrayWatchdog.MarkStoppedByUser(); Exit(); });
 
         _notifyIcon = new NotifyIcon
         {

@@ -10,13 +10,9 @@ namespace EvdeVex.Tray;
 /// </summary>
 public static class TrayUninstaller
 {
-    public static void Run(Action<string>? log = null)
+    public static void Run()
     {
-        void Report(string message)
-        {
-            FileLogger.Log("TrayUninstaller: " + message);
-            log?.Invoke(message);
-        }
+        static void Report(string message) => FileLogger.Log("TrayUninstaller: " + message);
 
         foreach (var dir in new[] { GenesisPaths.CurrentAppsDir, GenesisPaths.PreviousAppsDir, GenesisPaths.UpdateAppsDir, GenesisPaths.RelayCacheDir })
         {
