@@ -62,12 +62,11 @@ public sealed class TrayAgent : IDisposable
     }
 
     /// <summary>
-    /// Signs in with the stored credential, connects to the broker with this machine's
-    /// scope, runs the first sync, starts the relay on a Server and the sync timer.
+    /// Runs the first sync (which signs in and connects to the broker with this machine's
+    /// scope), starts the relay on a Server and the sync timer.
     /// </summary>
     public async Task StartAsync()
     {
-        await ConnectAsync();
         await SyncAsync();
 #if NET
         await ApplyRoleAsync();
@@ -79,7 +78,6 @@ public sealed class TrayAgent : IDisposable
     {
         try
         {
-            await SignInAsync(_lifetime.Token);
             var scope = await Api.GetScopeAsync(_lifetime.Token);
             var amqp = new AmqpClient();
             amqp.ConnectionStateChanged += (_, state) => CommsState = state;
@@ -133,10 +131,10 @@ public sealed class TrayAgent : IDisposable
     }
 
     /// <summary>
-    /// One sync cycle, one at a time: relay token, releases, heartbeat with the installed-apps
-    /// report when it changed, What's New, self-update. A failing step is logged and the next
-    /// still runs; a failed sign-in ends the cycle. With <paramref name="bypassRelay"/> the
-    /// downloads skip the site relay.
+    /// One sync cycle, one at a time: sign-in (the broker connection too while there is none),
+    /// relay token, releases, heartbeat with the installed-apps report when it changed, What's
+    /// New, self-update. A failing step is logged and the next still runs; a failed sign-in
+    /// ends the cycle. With <paramref name="bypassRelay"/> the downloads skip the site relay.
     /// </summary>
     public async Task SyncAsync(bool bypassRelay = false)
     {
