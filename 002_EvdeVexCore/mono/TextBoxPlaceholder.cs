@@ -28,6 +28,7 @@ public static class TextBoxPlaceholder
         box.GotFocus += (_, _) => Sync();
         box.LostFocus += (_, _) => Sync();
         box.Controls.Add(cue);
+        Sync();
         return cue;
     }
 }

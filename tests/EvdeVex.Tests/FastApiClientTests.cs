@@ -18,6 +18,15 @@ public class FastApiClientTests
 
         Assert.Equal("002", scope.Branch);
         Assert.Equal(new[] { "POST /auth/token ", "GET /machines/me/scope Bearer tok-1" }, portal.Requests);
+
+        // A download on the portal's own host carries the token; one on another host does not.
+        using var vendor = new LocalPortal();
+        var path = Path.Combine(Path.GetTempPath(), "evdevex-download-" + Guid.NewGuid().ToString("N"));
+        await client.DownloadFileAsync(portal.ServeFile("app.exe", new byte[] { 1 }), path);
+        await client.DownloadFileAsync(vendor.ServeFile("vendor-setup.exe", new byte[] { 2 }), path);
+        File.Delete(path);
+        Assert.Equal("GET /files/app.exe Bearer tok-1", portal.Requests.Last());
+        Assert.Equal(new[] { "GET /files/vendor-setup.exe " }, vendor.Requests);
     }
 
     [Fact]

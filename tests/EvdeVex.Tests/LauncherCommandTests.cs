@@ -68,6 +68,30 @@ public class LauncherCommandTests
     }
 
     [Fact]
+    public void ClassicRegistration_ConnectReadsTheCustomerDbsFromTheCommonDbNamed()
+    {
+        using (var db = new MySqlConnector.MySqlConnection("Server=127.0.0.1;User ID=evdevex;Password=evdevex"))
+        {
+            db.Open();
+            new MySqlConnector.MySqlCommand("CREATE DATABASE IF NOT EXISTS evdevex_common; USE evdevex_common; " +
+                "CREATE OR REPLACE TABLE vcSysSQLDrivers (SQLDriver varchar(40), Description varchar(80)); INSERT INTO vcSysSQLDrivers VALUES ('MSOLEDBSQL', 'OLE DB Driver'); " +
+                "CREATE OR REPLACE TABLE vcSettings (DisplayName varchar(40), DBHost varchar(40), DBDBase varchar(40), DefCO varchar(4), DefBranch varchar(4), DBConnector varchar(40), DBUser varchar(40), DBPswd varchar(40), DisplaySeq int); " +
+                "INSERT INTO vcSettings VALUES ('Main Shop', '127.0.0.1', 'till_main', '01', '002', 'MSOLEDBSQL', NULL, NULL, 1);", db).ExecuteNonQuery();
+        }
+        using var form = new ClassicRegistrationForm(LegacyConfigWriter.FilePath);
+        var picker = All(form).OfType<ClassicDbPickerControl>().Single();
+        var boxes = picker.Controls.OfType<TextBox>().ToList();
+        (boxes[0].Text, boxes[1].Text, boxes[2].Text, boxes[3].Text) = ("127.0.0.1", "evdevex", "evdevex", "evdevex_common");
+
+        var connect = picker.ConnectAsync();
+        while (!connect.IsCompleted) Application.DoEvents();
+        picker.Controls.OfType<ComboBox>().Last().SelectedIndex = 0;
+
+        Assert.True(picker.IsConnected);
+        Assert.Equal(("MSOLEDBSQL", "till_main", "002"), (picker.Connector, picker.TillDbName, picker.Branch));
+    }
+
+    [Fact]
     public void ReRunSetup_OpensTheSetupWizard()
     {
         using var tray = new TestTray();

@@ -143,6 +143,14 @@ public sealed class LauncherTests : IDisposable
         Pump(1500);
         Assert.Equal("Genesis Launcher", error);
         Assert.Equal(3, Launched(4).Length);
+
+        Button("Tile view").PerformClick();
+        var tile = Find<Panel>(p => (p.Tag as StagedRelease)?.ExeName == _tag + "Till");
+        var at = tile.PointToScreen(new Point(4, 4));
+        Xdo($"mousemove {at.X} {at.Y} click --repeat 2 --delay 60 1");
+        // Windows sends a double-click's second click to the same window: the first must not rebuild the tile.
+        Assert.False(tile.IsDisposed);
+        Assert.Equal(new[] { "Office", "Till", "Office", "Till" }, Launched(4));
     }
 
     [Fact]

@@ -590,6 +590,10 @@ public partial class PickerForm : Form
 
     private void LoadManifest()
     {
+        foreach (var icon in _iconCache.Values)
+        {
+            icon?.Dispose();
+        }
         _iconCache.Clear();
         _preferences = LauncherPreferencesStore.Load();
         _allReleases = ManifestStore.Read().ToList();
@@ -1159,7 +1163,10 @@ public partial class PickerForm : Form
             {
                 pb.Image?.Dispose();
             }
+            var fonts = tile.Controls.OfType<Label>().Select(l => l.Font).ToList();
+            tile.ContextMenuStrip?.Dispose();
             tile.Dispose();
+            fonts.ForEach(f => f.Dispose());
         }
         _tilePanel.Controls.AddRange(newTiles);
         _tilePanel.ResumeLayout();
@@ -1182,7 +1189,8 @@ public partial class PickerForm : Form
         };
         tile.Paint += (_, e) =>
         {
-            e.Graphics.DrawRectangle(new Pen(BrandBorder), 0, 0, tile.Width - 1, tile.Height - 1);
+            using var pen = new Pen(BrandBorder);
+            e.Graphics.DrawRectangle(pen, 0, 0, tile.Width - 1, tile.Height - 1);
         };
 
         var icon = GetIcon(release);
@@ -1212,10 +1220,14 @@ public partial class PickerForm : Form
         tile.Controls.Add(iconBox);
         tile.Controls.Add(nameLabel);
 
+        // Recolours the tiles in place: a rebuilt tile would never get the double-click's second click.
         void Select()
         {
             _selectedExeName = release.ExeName;
-            RenderTiles();
+            foreach (Control other in _tilePanel.Controls)
+            {
+                other.BackColor = ((StagedRelease)other.Tag!).ExeName == _selectedExeName ? BrandSelection : BrandTileBackground;
+            }
         }
         tile.Click += (_, _) => Select();
         tile.DoubleClick += (_, _) => { Select(); LaunchRelease(release); };
@@ -1262,6 +1274,12 @@ public partial class PickerForm : Form
 
     private void PersistNewOrder(List<StagedRelease> newOrder)
     {
+        // A search-filtered list reorders only its own items, within the sort orders they already hold.
+        var filtered = !string.IsNullOrEmpty(_searchBox.Text.Trim());
+        var heldOrders = newOrder
+            .Select(r => _preferences.Apps.FirstOrDefault(a => a.ExeName == r.ExeName)?.SortOrder ?? 1000 + _releases.FindIndex(x => x.ExeName == r.ExeName))
+            .OrderBy(o => o)
+            .ToList();
         for (var i = 0; i < newOrder.Count; i++)
         {
             var exeName = newOrder[i].ExeName;
@@ -1271,7 +1289,7 @@ public partial class PickerForm : Form
                 pref = new LauncherAppPreference { ExeName = exeName };
                 _preferences.Apps.Add(pref);
             }
-            pref.SortOrder = i;
+            pref.SortOrder = filtered ? heldOrders[i] : i;
         }
         LauncherPreferencesStore.Save(_preferences);
         ApplySortAndFilter();

@@ -94,14 +94,15 @@ public class ClassicDbPickerControl : UserControl
         var builder = new SqlConnectionStringBuilder
         {
             DataSource = _commonHost.Text,
+            InitialCatalog = _commonDbName.Text,
             UserID = _commonUser.Text,
             Password = _commonPswd.Text,
             ConnectTimeout = 10,
             TrustServerCertificate = true,
         };
-        // DBName deliberately isn't part of the connection string — the whole
+        // The Common DB Name is where vcSysSQLDrivers and vcSettings live; the
         // point of this form is to discover which customer DBs live on this
-        // server by querying vcSettings, so we connect at the server level.
+        // server by querying vcSettings there.
 
         try
         {

@@ -37,7 +37,7 @@ public class LauncherCommands
             {
                 case "Status": ShowStatus(); break;
                 case "ReportIssue": await ReportIssueAsync(); break;
-                case "ClassicRegistration": new ClassicRegistrationForm(LegacyConfigWriter.FilePath).ShowDialog(); break;
+                case "ClassicRegistration": using (var form = new ClassicRegistrationForm(LegacyConfigWriter.FilePath)) form.ShowDialog(); break;
                 case "ReRunSetup": _showSetup(); break;
                 case "Repair": _agent.ShowBalloon("Repair finished", await Task.Run(_agent.RepairAsync), ToolTipIcon.Info); break;
                 case "ForceFreshDownload": await Task.Run(() => _agent.SyncAsync(bypassRelay: true)); break;

@@ -8,7 +8,7 @@ namespace EvdeVex.Core.Api;
 /// <summary>
 /// HTTP client for genesis-fast-api (Brain Portal). Every call goes to one route of
 /// <see cref="Routes"/>; bodies are snake_case JSON (see MachineApiTypes.cs). Once
-/// <see cref="GetTokenAsync"/> has run, the bearer token is sent with every call. A
+/// <see cref="GetTokenAsync"/> has run, the bearer token is sent with every call to it. A
 /// non-success status throws with the status and the portal's message.
 /// </summary>
 public class FastApiClient
@@ -138,10 +138,15 @@ public class FastApiClient
     public Task<SupportMessageResponseDto> SendSupportMessageAsync(string message, CancellationToken ct = default) =>
         SendAsync<SupportMessageResponseDto>(HttpMethod.Post, Routes.SupportMessage, new SupportMessageRequestDto { Message = message, AppVersion = AppVersionInfo.Current }, ct);
 
-    /// <summary>Downloads a file the portal named by URL (a release, installer, medium or agent zip).</summary>
+    /// <summary>
+    /// Downloads a file the portal named by URL (a release, installer, medium or agent zip);
+    /// the bearer token goes only with a URL on the portal's own host.
+    /// </summary>
     public async Task DownloadFileAsync(string url, string destPath, CancellationToken ct = default)
     {
-        using var request = NewRequest(HttpMethod.Get, url);
+        using var request = Uri.Compare(new Uri(url), new Uri(_baseUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) == 0
+            ? NewRequest(HttpMethod.Get, url)
+            : new HttpRequestMessage(HttpMethod.Get, url);
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         if (!response.IsSuccessStatusCode)
             throw new FastApiException((int)response.StatusCode, $"GET {url} failed: {(int)response.StatusCode} {response.ReasonPhrase}");

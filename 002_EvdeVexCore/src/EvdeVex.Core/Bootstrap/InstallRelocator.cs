@@ -112,7 +112,19 @@ public static class InstallRelocator
             {
                 Directory.Move(installDir, oldDir);
             }
-            Directory.Move(staging, installDir);
+            try
+            {
+                Directory.Move(staging, installDir);
+            }
+            catch
+            {
+                // Put the old version back, so a swap that fails never leaves no install at all.
+                if (Directory.Exists(oldDir) && !Directory.Exists(installDir))
+                {
+                    Directory.Move(oldDir, installDir);
+                }
+                throw;
+            }
             if (Directory.Exists(oldDir))
             {
                 // clean up the old version now that the swap succeeded, so
@@ -178,6 +190,13 @@ public static class InstallRelocator
                 {
                     report($"could not stop {name} (pid {process.Id}): {ex.Message} -- continuing anyway");
                 }
+                finally
+                {
+                    if (!stopped.Contains(process))
+                    {
+                        process.Dispose();
+                    }
+                }
             }
         }
 
@@ -190,6 +209,10 @@ public static class InstallRelocator
             catch
             {
                 // best-effort wait
+            }
+            finally
+            {
+                process.Dispose();
             }
         }
     }

@@ -166,7 +166,8 @@ namespace EvdeVex.Core.Bootstrap
             var serverSetupKey = $@"SOFTWARE\Microsoft\Microsoft SQL Server\{instanceId}\MSSQLServer";
             var restartRequired = false;
 
-            using (var mssqlKey = Registry.LocalMachine.OpenSubKey(serverSetupKey, writable: true))
+            using (var mssqlKey = Registry.LocalMachine.OpenSubKey(serverSetupKey, writable: true)
+                                  ?? Registry.LocalMachine.OpenSubKey($@"SOFTWARE\WOW6432Node\Microsoft\Microsoft SQL Server\{instanceId}\MSSQLServer", writable: true))
             {
                 if ((mssqlKey?.GetValue("LoginMode") as int?) != 2)
                 {
@@ -257,14 +258,14 @@ namespace EvdeVex.Core.Bootstrap
                 await conn.OpenAsync(ct);
                 return true;
             }
-            catch
+            catch when (!ct.IsCancellationRequested)
             {
                 return false;
             }
         }
 
         private string SaConnectionString()
-            => $"Server=localhost;User ID={SqlUser};Password={_opts.SaPassword};Connection Timeout=15;TrustServerCertificate=True;";
+            => new SqlConnectionStringBuilder { DataSource = "localhost", UserID = SqlUser, Password = _opts.SaPassword, ConnectTimeout = 15, TrustServerCertificate = true }.ConnectionString;
 
         private static string IntegratedConnectionString()
             => "Server=localhost;Integrated Security=True;Connection Timeout=30;TrustServerCertificate=True;";
@@ -352,7 +353,7 @@ namespace EvdeVex.Core.Bootstrap
                     "Installing SQL Server requires administrator rights. Right-click Setup (or EvdeVex) and choose 'Run as administrator', then try again.", ex);
             }
 
-            ct.Register(() =>
+            var registration = ct.Register(() =>
             {
                 try
                 {
@@ -363,6 +364,7 @@ namespace EvdeVex.Core.Bootstrap
                 {
                 }
             });
+            tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
 
             return tcs.Task;
         }

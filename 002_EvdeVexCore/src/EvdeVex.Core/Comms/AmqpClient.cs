@@ -172,6 +172,12 @@ public class AmqpClient : IDisposable
                     var consumer = new EventingBasicConsumer(_channel);
                     consumer.Received += OnMessageReceived;
                     _channel.BasicConsume(queue: _queueName, autoAck: false, consumer: consumer);
+                    if (_disposed)
+                    {
+                        // Disposed while this attempt was in flight: close what it opened.
+                        CloseCurrentConnection();
+                        return;
+                    }
 
                     FileLogger.Log($"AmqpClient: connected via {Describe(uri)}, queue={_queueName}, bindings=[{string.Join(", ", _bindingKeys)}]");
                     ConnectionStateChanged?.Invoke(this, AmqpConnectionState.Connected);

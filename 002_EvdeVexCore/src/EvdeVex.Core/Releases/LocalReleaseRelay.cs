@@ -61,6 +61,7 @@ public sealed class LocalReleaseRelay
         }
 
         Port = RelayEndpoint.ResolvePort(settings);
+        WebApplication? app = null;
         try
         {
             // HTTPS with a self-signed certificate from RelayCertificateStore.
@@ -78,7 +79,7 @@ public sealed class LocalReleaseRelay
                 options.Limits.MinResponseDataRate = null;
                 options.Limits.MinRequestBodyDataRate = null;
             });
-            var app = builder.Build();
+            app = builder.Build();
             MapRoutes(app, token);
             await app.StartAsync();
             _app = app;
@@ -89,6 +90,10 @@ public sealed class LocalReleaseRelay
         catch (Exception ex)
         {
             FileLogger.Log($"LocalReleaseRelay: failed to start on port {Port}: {ex.Message}");
+            if (app is not null)
+            {
+                await app.DisposeAsync();
+            }
             _app = null;
             return false;
         }

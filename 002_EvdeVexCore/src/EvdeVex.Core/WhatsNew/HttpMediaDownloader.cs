@@ -95,6 +95,8 @@ public sealed class HttpMediaDownloader : IMediaDownloader
                 throw new InvalidDataException($"body is larger than the declared {expectedBytes} bytes");
             await dst.WriteAsync(buf.AsMemory(0, n), ct);
         }
+        if (total < expectedBytes)
+            throw new InvalidDataException($"body ended after {total} of the declared {expectedBytes} bytes");
     }
 
     private static void TryDelete(string path)

@@ -123,7 +123,8 @@ public class SetupForm : Form
 		_installButton.Click += async (_, _) => await RunInstallAsync();
 		var buttonRow = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
 		buttonRow.Controls.Add(_installButton);
-		layout.Controls.Add(new Label(), 0, layout.RowCount);
+		layout.RowCount++;
+		layout.Controls.Add(new Label(), 0, layout.RowCount - 1);
 		layout.Controls.Add(buttonRow, 1, layout.RowCount - 1);
 
 		var qrLayout = new TableLayoutPanel

@@ -70,6 +70,7 @@ static class Program
         }
         finally
         {
+            _transientNotifyIcon?.Dispose();
             if (instanceMutex is not null)
             {
                 try { instanceMutex.ReleaseMutex(); } catch { }
@@ -188,6 +189,7 @@ static class Program
                 BalloonTipText = message,
                 BalloonTipIcon = ToolTipIcon.Warning
             };
+            _transientNotifyIcon.BalloonTipClosed += (sender, _) => ((NotifyIcon)sender!).Visible = false;
             _transientNotifyIcon.ShowBalloonTip(4000);
         }
         catch
