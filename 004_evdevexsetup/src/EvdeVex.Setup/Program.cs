@@ -23,24 +23,24 @@ internal static class Program
     {
         try
         {
-            string runId = Path.Combine(Path.GetTempPath(), "EvdeVexInstall");
-            if (Directory.Exists(runId))
+            string installDir = Path.Combine(Path.GetTempPath(), "EvdeVexInstall");
+            if (Directory.Exists(installDir))
             {
-                try { Directory.Delete(runId, true); } catch { /* leftover from an interrupted earlier run -- ExtractToDirectory below will simply overwrite the same file names */ }
+                try { Directory.Delete(installDir, true); } catch { /* leftover from an interrupted earlier run -- ExtractToDirectory below will simply overwrite the same file names */ }
             }
 
-            Directory.CreateDirectory(runId);
+            Directory.CreateDirectory(installDir);
 
             using (Stream? payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip")
                 ?? throw new InvalidOperationException("This build of EvdeVex-Setup.exe has no install payload embedded in it. This should never happen for a build published by CI -- please contact support."))
             {
-                string zipPath = Path.Combine(runId, "payload.zip");
+                string zipPath = Path.Combine(installDir, "payload.zip");
                 using (FileStream fileStream = File.Create(zipPath))
                 {
                     payload.CopyTo(fileStream);
                 }
 
-                string extractDir = Path.Combine(runId, "extracted");
+                string extractDir = Path.Combine(installDir, "extracted");
                 ZipFile.ExtractToDirectory(zipPath, extractDir, overwriteFiles: true);
 
                 string tray = Path.Combine(extractDir, "EvdeVex.Tray.exe");
