@@ -38,7 +38,7 @@ public partial class PickerForm : Form
         ImageAlign = ContentAlignment.MiddleLeft,
         TextAlign = ContentAlignment.MiddleRight,
         TextImageRelation = TextImageRelation.ImageBeforeText,
-        ForeColor = Color.FromArgb(0xFF, 0x6A, 0x00),
+        ForeColor = WhatsNewOrange,
         AccessibleName = "What's New"
     };
     private readonly System.Windows.Forms.Timer _whatsNewPulseTimer = new() { Interval = WhatsNewPulseIntervalMs };
@@ -426,8 +426,7 @@ public partial class PickerForm : Form
     {
         _headerVersion.Top = _headerTitle.Bottom + 2;
 
-        var buttonWidth = _moreMenuButton.Width;
-        var moreLeft = _header.Width - 16 - buttonWidth;
+        var moreLeft = _header.Width - 16 - _moreMenuButton.Width;
         _moreMenuButton.Left = moreLeft;
         _listViewButton.Left = moreLeft - _listViewButton.Width - 8;
         _tileViewButton.Left = _listViewButton.Left - _tileViewButton.Width - 4;
@@ -474,11 +473,11 @@ public partial class PickerForm : Form
             return;
         }
 
-        var r = _whatsNewButton.Height;
+        var diameter = _whatsNewButton.Height;
         var bounds = new Rectangle(0, 0, _whatsNewButton.Width, _whatsNewButton.Height);
         using var path = new System.Drawing.Drawing2D.GraphicsPath();
-        path.AddArc(bounds.Left, bounds.Top, r, r, 90, 180);
-        path.AddArc(bounds.Right - r, bounds.Top, r, r, 270, 180);
+        path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 90, 180);
+        path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 180);
         path.CloseFigure();
         _whatsNewButton.Region?.Dispose();
         _whatsNewButton.Region = new Region(path);
@@ -739,7 +738,7 @@ public partial class PickerForm : Form
         {
             Program.EnsureTrayIsRunning();
             Directory.CreateDirectory(GenesisPaths.UserBaseDir);
-            File.WriteAllText(EvdeVex.Core.GenesisPaths.LauncherCommandPath, command);
+            File.WriteAllText(GenesisPaths.LauncherCommandPath, command);
         }
         catch (Exception ex)
         {
@@ -770,12 +769,12 @@ public partial class PickerForm : Form
                 : DateTime.MinValue;
             var beforeCount = _releases.Count;
             var deadline = DateTime.UtcNow.AddSeconds(30);
-            var picked = false;
+            var syncRan = false;
             while (DateTime.UtcNow < deadline)
             {
                 await Task.Delay(1000);
                 if (!File.Exists(GenesisPaths.RefreshRequestPath))
-                    picked = true; // tray consumed it = a sync cycle ran
+                    syncRan = true; // tray consumed it = a sync cycle ran
                 if (File.Exists(GenesisPaths.ManifestPath) && File.GetLastWriteTimeUtc(GenesisPaths.ManifestPath) > before)
                     break;
             }
@@ -783,7 +782,7 @@ public partial class PickerForm : Form
             // Plain-text readout on the button face so a count change is visible.
             var delta = _releases.Count - beforeCount;
             PopBusy();
-            _updateButton.Text = delta > 0 ? $"\u27F3 +{delta} new" : delta < 0 ? "\u27F3 Updated" : picked ? "\u27F3 Up to date" : "\u27F3 No response";
+            _updateButton.Text = delta > 0 ? $"\u27F3 +{delta} new" : delta < 0 ? "\u27F3 Updated" : syncRan ? "\u27F3 Up to date" : "\u27F3 No response";
         }
         catch (Exception ex)
         {
@@ -805,12 +804,12 @@ public partial class PickerForm : Form
     private void CheckForNewInboxItems()
     {
         var items = InboxStore.Read();
-        var freshToast = items.FirstOrDefault(i => !string.IsNullOrEmpty(i.NotificationId) && !_seenNotificationIds.Contains(i.NotificationId));
+        var newItem = items.FirstOrDefault(i => !string.IsNullOrEmpty(i.NotificationId) && !_seenNotificationIds.Contains(i.NotificationId));
         foreach (var i in items)
             _seenNotificationIds.Add(i.NotificationId);
 
-        if (freshToast != null)
-            ShowBanner(freshToast);
+        if (newItem != null)
+            ShowBanner(newItem);
     }
 
     private void ShowBanner(InboxItem item)
@@ -1221,7 +1220,7 @@ public partial class PickerForm : Form
         tile.Controls.Add(nameLabel);
 
         // Recolours the tiles in place: a rebuilt tile would never get the double-click's second click.
-        void Select()
+        void SelectTile()
         {
             _selectedExeName = release.ExeName;
             foreach (Control other in _tilePanel.Controls)
@@ -1229,8 +1228,8 @@ public partial class PickerForm : Form
                 other.BackColor = ((StagedRelease)other.Tag!).ExeName == _selectedExeName ? BrandSelection : BrandTileBackground;
             }
         }
-        tile.Click += (_, _) => Select();
-        tile.DoubleClick += (_, _) => { Select(); LaunchRelease(release); };
+        tile.Click += (_, _) => SelectTile();
+        tile.DoubleClick += (_, _) => { SelectTile(); LaunchRelease(release); };
 
         // MouseDown/MouseMove on the tile start a drag-to-reorder gesture.
         tile.MouseDown += (_, e) => TileOnMouseDown(tile, e);

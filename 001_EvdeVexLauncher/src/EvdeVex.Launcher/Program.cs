@@ -60,9 +60,9 @@ static class Program
                     LauncherPreferencesStore.Save(new LauncherPreferences());
                     Application.Run(new PickerForm());
                 }
-                catch (Exception ex2)
+                catch (Exception retryEx)
                 {
-                    FileLogger.Log($"GenesisLaunch: retry after resetting preferences also failed: {ex2}");
+                    FileLogger.Log($"GenesisLaunch: retry after resetting preferences also failed: {retryEx}");
                     MessageBox.Show("Genesis Launcher couldn't start. This has been logged to evdevex.log.",
                         "Genesis Launcher", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }

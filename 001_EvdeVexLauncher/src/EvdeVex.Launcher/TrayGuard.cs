@@ -13,7 +13,7 @@ internal static class TrayKeeper
 {
     internal const string TrayMutexName = "EvdeVexTray_SingleInstance";
 
-    /// <summary>True while an instance of the TrayApp tray host is alive.</summary>
+    /// <summary>True while an instance of the EvdeVex tray host is alive.</summary>
     internal static bool IsTrayRunning()
     {
         try
@@ -34,7 +34,7 @@ internal static class TrayKeeper
 
     // ---- Launcher startup ---------------------------------------------------
 
-    /// <summary>Launcher startup: always make sure the Tray tray host is running.</summary>
+    /// <summary>Launcher startup: always make sure the EvdeVex tray host is running.</summary>
     internal static void EnsureAtStartup()
     {
         if (IsTrayRunning()) return;
@@ -54,8 +54,7 @@ internal static class TrayKeeper
     /// </summary>
     internal static void Check()
     {
-        var trayRunning = IsTrayRunning();
-        var decision = Policy.Evaluate(trayRunning, TrayWatchdog.IsStoppedByUser());
+        var decision = Policy.Evaluate(IsTrayRunning(), TrayWatchdog.IsStoppedByUser());
         if (decision.Action == TrayRestartAction.None) return;
         if (decision.ShouldLog) FileLogger.Log("GenesisLaunch: Tray watchdog: " + decision.Reason + ".");
         if (decision.Action == TrayRestartAction.Restart) StartTray();

@@ -163,14 +163,14 @@ public sealed class WhatsNewForm : Form
     void ShowTextFallback(string notice)
     {
         _web.Visible = false;
-        var flow = new RichTextBox
+        var postsText = new RichTextBox
         {
             Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None,
             BackColor = Color.White, DetectUrls = true, Font = new Font("Segoe UI", 10.5f),
             AccessibleName = "What's New text",
             Text = WhatsNewPlainText.Render(_posts).Replace("\n", "\r\n")
         };
-        flow.LinkClicked += (_, e) =>
+        postsText.LinkClicked += (_, e) =>
         {
             if (string.Equals(e.LinkText, "https://developer.microsoft.com/microsoft-edge/webview2/", StringComparison.OrdinalIgnoreCase))
             {
@@ -196,7 +196,7 @@ public sealed class WhatsNewForm : Form
         }
         banner.Resize += (_, _) => FitBanner();
         banner.FontChanged += (_, _) => FitBanner();
-        Controls.Add(flow);
+        Controls.Add(postsText);
         Controls.Add(banner);
         FitBanner();
         MarkSeen();
@@ -245,9 +245,9 @@ internal static class WhatsNewIcon
         path.AddLine(3.2f * s, 21.2f * s, 7.6f * s, 19.6f * s);    // to where the arc starts
         graphics.DrawPath(pen, path);
         // Three dots inside the bubble.
-        using var line = new SolidBrush(color);
-        foreach (var lineX in new[] { 8.2f, 12f, 15.8f })
-            graphics.FillEllipse(line, (lineX - 1.15f) * s, 9.85f * s, 2.3f * s, 2.3f * s);
+        using var dotBrush = new SolidBrush(color);
+        foreach (var dotX in new[] { 8.2f, 12f, 15.8f })
+            graphics.FillEllipse(dotBrush, (dotX - 1.15f) * s, 9.85f * s, 2.3f * s, 2.3f * s);
         return bitmap;
     }
 }
