@@ -34,10 +34,10 @@ public static class GenesisConfigFile
                 continue;
             }
 
-            var pair = line.IndexOf('=');
-            if (current is not null && pair > 0)
+            var equalsIndex = line.IndexOf('=');
+            if (current is not null && equalsIndex > 0)
             {
-                current.Entries.Add(new ConfigEntry { Key = line[..pair], Value = line[(pair + 1)..] });
+                current.Entries.Add(new ConfigEntry { Key = line[..equalsIndex], Value = line[(equalsIndex + 1)..] });
             }
         }
 

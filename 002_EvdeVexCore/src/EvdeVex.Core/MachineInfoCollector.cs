@@ -108,10 +108,9 @@ public static class MachineInfoCollector
             using var searcher = new ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
             foreach (var mo in searcher.Get())
             {
-                var bytes = mo["TotalPhysicalMemory"];
-                if (bytes is ulong b)
+                if (mo["TotalPhysicalMemory"] is ulong bytes)
                 {
-                    return (int)(b / (1024 * 1024));
+                    return (int)(bytes / (1024 * 1024));
                 }
             }
         }

@@ -62,8 +62,8 @@ namespace EvdeVex.Core.Bootstrap
             if (underInstanceNames?.GetValue(_opts.InstanceName) is string)
                 return true;
 
-            using var underWow6432VssPath = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Microsoft SQL Server\Instance Names\SQL");
-            if (underWow6432VssPath?.GetValue(_opts.InstanceName) is string)
+            using var underWow6432InstanceNames = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\Microsoft\Microsoft SQL Server\Instance Names\SQL");
+            if (underWow6432InstanceNames?.GetValue(_opts.InstanceName) is string)
                 return true;
 
             using var serviceKey = Registry.LocalMachine.OpenSubKey($@"SYSTEM\CurrentControlSet\Services\{_opts.InstanceName}");
@@ -163,10 +163,10 @@ namespace EvdeVex.Core.Bootstrap
             var instanceId = instanceKey?.GetValue(_opts.InstanceName) as string
                              ?? throw new InvalidOperationException("Could not determine the SQL Server instance ID.");
 
-            var serverSetupKey = $@"SOFTWARE\Microsoft\Microsoft SQL Server\{instanceId}\MSSQLServer";
+            var mssqlServerKeyPath = $@"SOFTWARE\Microsoft\Microsoft SQL Server\{instanceId}\MSSQLServer";
             var restartRequired = false;
 
-            using (var mssqlKey = Registry.LocalMachine.OpenSubKey(serverSetupKey, writable: true)
+            using (var mssqlKey = Registry.LocalMachine.OpenSubKey(mssqlServerKeyPath, writable: true)
                                   ?? Registry.LocalMachine.OpenSubKey($@"SOFTWARE\WOW6432Node\Microsoft\Microsoft SQL Server\{instanceId}\MSSQLServer", writable: true))
             {
                 if ((mssqlKey?.GetValue("LoginMode") as int?) != 2)

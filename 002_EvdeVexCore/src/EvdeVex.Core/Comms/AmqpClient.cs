@@ -285,8 +285,8 @@ public class AmqpClient : IDisposable
                     break;
                 case "force_fresh_download":
                     var forceFresh = JsonSerializer.Deserialize<ForceFreshDownloadMessageDto>(json);
-                    if (forceFresh is not null && ForceFreshDownloadReceived is { } fullDownloadHandler)
-                        await fullDownloadHandler(forceFresh);
+                    if (forceFresh is not null && ForceFreshDownloadReceived is { } forceFreshHandler)
+                        await forceFreshHandler(forceFresh);
                     break;
                 default:
                     FileLogger.Log($"AmqpClient: unknown message kind '{envelope?.Kind}', dropping.");
@@ -298,7 +298,7 @@ public class AmqpClient : IDisposable
         {
             FileLogger.Log($"AmqpClient: failed to process message, dropping: {ex.Message}");
             try { channel?.BasicNack(e.DeliveryTag, multiple: false, requeue: false); }
-            catch (Exception ex2) { FileLogger.Log($"AmqpClient: BasicNack also failed: {ex2.Message}"); }
+            catch (Exception nackEx) { FileLogger.Log($"AmqpClient: BasicNack also failed: {nackEx.Message}"); }
         }
     }
 

@@ -38,8 +38,7 @@ public class LogCollectorRunner
     {
         try
         {
-            var catalog = await _api.GetAvailableCollectorsAsync();
-            _availableCollectors = catalog;
+            _availableCollectors = await _api.GetAvailableCollectorsAsync();
             FileLogger.Log($"LogCollectorRunner: {_availableCollectors.Count} collector(s) activated for this machine.");
         }
         catch (Exception ex)

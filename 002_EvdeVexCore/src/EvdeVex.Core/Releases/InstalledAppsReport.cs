@@ -37,14 +37,14 @@ public static class InstalledAppsReport
                 FileLogger.Log($"InstalledAppsReport.Build: dropped manifest entry '{label}': {dropReason}");
                 continue;
             }
-            results.TryGetValue(exe!, out var r);
+            results.TryGetValue(exe!, out var entry);
             apps.Add(new InstalledApp
             {
                 ExeName = exe!,
                 Version = release.Version,
-                LastUpdateResult = r is null ? "ok" : UpdateResultStore.NormalizeResult(r.Result),
-                LastUpdateError = r?.Error,
-                LastUpdateAt = r?.At,
+                LastUpdateResult = entry is null ? "ok" : UpdateResultStore.NormalizeResult(entry.Result),
+                LastUpdateError = entry?.Error,
+                LastUpdateAt = entry?.At,
             });
         }
         return apps;

@@ -81,8 +81,8 @@ public class UpdateResultStore
     /// ("ok" | "failed" | "pending" | "waiting_window" | "unknown"); anything else --
     /// including null -- becomes "unknown".
     /// </summary>
-    internal static string NormalizeResult(string? r) =>
-        r is not null && ValidResults.Contains(r.Trim()) ? r.Trim() : "unknown";
+    internal static string NormalizeResult(string? result) =>
+        result is not null && ValidResults.Contains(result.Trim()) ? result.Trim() : "unknown";
 
     private const int MaxErrorLength = 500;
     private static readonly object Gate = new();

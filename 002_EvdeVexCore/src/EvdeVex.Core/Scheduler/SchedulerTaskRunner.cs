@@ -184,8 +184,7 @@ public class SchedulerTaskRunner
             rowsArray.Add(obj);
         }
 
-        var wrapper = new JsonObject { ["rows"] = rowsArray };
-        return (rowsAffected, wrapper);
+        return (rowsAffected, new JsonObject { ["rows"] = rowsArray });
     }
 
     // Bracket-quotes a SQL Server identifier, doubling any closing bracket.

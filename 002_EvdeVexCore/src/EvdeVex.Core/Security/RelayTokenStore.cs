@@ -41,9 +41,9 @@ public static class RelayTokenStore
     public static bool Matches(string expected, string presented)
     {
         if (string.IsNullOrEmpty(expected) || string.IsNullOrEmpty(presented)) return false;
-        var e = Encoding.UTF8.GetBytes(expected);
-        var p = Encoding.UTF8.GetBytes(presented);
-        if (e.Length != p.Length) return false;
-        return CryptographicOperations.FixedTimeEquals(e, p);
+        var expectedBytes = Encoding.UTF8.GetBytes(expected);
+        var presentedBytes = Encoding.UTF8.GetBytes(presented);
+        if (expectedBytes.Length != presentedBytes.Length) return false;
+        return CryptographicOperations.FixedTimeEquals(expectedBytes, presentedBytes);
     }
 }

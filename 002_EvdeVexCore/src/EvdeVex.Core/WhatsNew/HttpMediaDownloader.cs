@@ -16,27 +16,27 @@ public sealed class HttpMediaDownloader : IMediaDownloader
     private static readonly HttpClient SharedHttp = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     private readonly HttpClient _http;
-    private readonly TimeSpan _idle;
-    private readonly TimeSpan _deadline;
+    private readonly TimeSpan _idleTimeout;
+    private readonly TimeSpan _fileDeadline;
 
     public HttpMediaDownloader(HttpClient? http = null, TimeSpan? idleTimeout = null, TimeSpan? fileDeadline = null)
     {
         _http = http ?? SharedHttp;
-        _idle = idleTimeout ?? DefaultIdleTimeout;
-        _deadline = fileDeadline ?? DefaultFileDeadline;
+        _idleTimeout = idleTimeout ?? DefaultIdleTimeout;
+        _fileDeadline = fileDeadline ?? DefaultFileDeadline;
     }
 
     public async Task DownloadAsync(string url, string destPath, long expectedBytes, CancellationToken ct)
     {
         using var deadline = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        deadline.CancelAfter(_deadline);
+        deadline.CancelAfter(_fileDeadline);
         try
         {
             // SendAsync idle watchdog: phase-scoped, owned by a using block, disposed on every path.
             HttpResponseMessage resp;
             using (var headerIdle = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token))
             {
-                headerIdle.CancelAfter(_idle);
+                headerIdle.CancelAfter(_idleTimeout);
                 resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, headerIdle.Token);
             }
 
@@ -51,7 +51,7 @@ public sealed class HttpMediaDownloader : IMediaDownloader
 
                 using var src = await resp.Content.ReadAsStreamAsync(deadline.Token);
                 using var dst = File.Create(destPath);
-                await CopyBoundedAsync(src, dst, expectedBytes, _idle, deadline.Token);
+                await CopyBoundedAsync(src, dst, expectedBytes, _idleTimeout, deadline.Token);
             }
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)

@@ -73,7 +73,7 @@ public static class WhatsNewHtml
     // Belt-and-braces: even a hostile localFile cannot name a directory outside media/.
     private static string SafeLocalFile(string name)
     {
-        var n = Path.GetFileName((name ?? "").Replace('\\', '/'));
-        return n is "" or "." or ".." ? "" : n;
+        var fileName = Path.GetFileName((name ?? "").Replace('\\', '/'));
+        return fileName is "" or "." or ".." ? "" : fileName;
     }
 }

@@ -22,15 +22,15 @@ public static class WhatsNewOpenGuard
     // StartsWith(dir), which "<dir>-evil" would satisfy).
     public static string? ResolveOpenablePath(IEnumerable<WhatsNewPost> posts, string mediaId, string mediaDir)
     {
-        var m = posts.SelectMany(p => p.Media).FirstOrDefault(x => x.Id == mediaId);
-        if (m == null || string.IsNullOrWhiteSpace(m.LocalFile)) return null;
-        if (m.LocalFile.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || m.LocalFile is "." or ".." ||
-            m.LocalFile.Contains("..", StringComparison.Ordinal))
+        var media = posts.SelectMany(p => p.Media).FirstOrDefault(x => x.Id == mediaId);
+        if (media == null || string.IsNullOrWhiteSpace(media.LocalFile)) return null;
+        if (media.LocalFile.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || media.LocalFile is "." or ".." ||
+            media.LocalFile.Contains("..", StringComparison.Ordinal))
             return null;
 
         var root = Path.GetFullPath(mediaDir);
         if (!root.EndsWith(Path.DirectorySeparatorChar)) root += Path.DirectorySeparatorChar;
-        var full = Path.GetFullPath(Path.Combine(root, m.LocalFile));
+        var full = Path.GetFullPath(Path.Combine(root, media.LocalFile));
         if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) return null;
         // The file itself must live directly in mediaDir.
         if (!string.Equals(Path.GetDirectoryName(full) + Path.DirectorySeparatorChar, root, StringComparison.OrdinalIgnoreCase))
