@@ -161,17 +161,17 @@ public class ClassicDbPickerControl : UserControl
     {
         var idx = _customerDbCombo.SelectedIndex;
         if (idx < 0 || idx >= _customerDbs.Count) return;
-        var c = _customerDbs[idx];
-        _tillHost.Text = c.DBHost;
-        _tillUser.Text = string.IsNullOrEmpty(c.DBUser) ? _commonUser.Text : c.DBUser;
-        _tillPswd.Text = c.DBPswd;
-        _tillDbName.Text = c.DBDBase;
-        _company.Text = c.DefCO;
-        _branch.Text = c.DefBranch;
-        if (!string.IsNullOrEmpty(c.DBConnector))
+        var customerDb = _customerDbs[idx];
+        _tillHost.Text = customerDb.DBHost;
+        _tillUser.Text = string.IsNullOrEmpty(customerDb.DBUser) ? _commonUser.Text : customerDb.DBUser;
+        _tillPswd.Text = customerDb.DBPswd;
+        _tillDbName.Text = customerDb.DBDBase;
+        _company.Text = customerDb.DefCO;
+        _branch.Text = customerDb.DefBranch;
+        if (!string.IsNullOrEmpty(customerDb.DBConnector))
         {
             var match = _driverCombo.Items.Cast<string>()
-                .FirstOrDefault(i => i.StartsWith(c.DBConnector, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(i => i.StartsWith(customerDb.DBConnector, StringComparison.OrdinalIgnoreCase));
             if (match != null) _driverCombo.SelectedItem = match;
         }
     }

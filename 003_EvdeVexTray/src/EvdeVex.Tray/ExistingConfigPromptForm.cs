@@ -37,10 +37,10 @@ public class ExistingConfigPromptForm : Form
         var reuseButton = new Button { Text = "Reuse Existing (leave it untouched)", Left = 16, Top = 166, Width = 428, Height = 32 };
         reuseButton.Click += (_, _) => { Result = ExistingConfigChoice.ReuseExisting; DialogResult = DialogResult.OK; Close(); };
 
-        var deleteBackupButton = new Button { Text = "Replace (no backup)", Left = 16, Top = 204, Width = 428, Height = 28 };
-        deleteBackupButton.Click += (_, _) => { Result = ExistingConfigChoice.ReplaceNoBackup; DialogResult = DialogResult.OK; Close(); };
+        var replaceNoBackupButton = new Button { Text = "Replace (no backup)", Left = 16, Top = 204, Width = 428, Height = 28 };
+        replaceNoBackupButton.Click += (_, _) => { Result = ExistingConfigChoice.ReplaceNoBackup; DialogResult = DialogResult.OK; Close(); };
 
         ClientSize = new Size(460, 244);
-        Controls.AddRange(new Control[] { header, summary, prompt, backupButton, reuseButton, deleteBackupButton });
+        Controls.AddRange(new Control[] { header, summary, prompt, backupButton, reuseButton, replaceNoBackupButton });
     }
 }

@@ -385,10 +385,9 @@ public class SetupForm : Form
 			if (string.IsNullOrWhiteSpace(_enrollmentCodeBox.Text))
 			{
 				Log("No enrollment code entered — trying self-service OTP reinstall for this machine's existing identity...");
-				OtpIssueResponseDto otp;
 				try
 				{
-					otp = await api.IssueOtpAsync(genesisUuid, CancellationToken.None);
+					var otp = await api.IssueOtpAsync(genesisUuid, CancellationToken.None);
 					Log($"OTP issued (expires {otp.ExpiresAt:t}) — redeeming immediately...");
 					enrollment = await api.RedeemOtpAsync(genesisUuid, otp.OtpCode, _machineRoleBox.SelectedItem?.ToString(), CancellationToken.None);
 					Log("OTP redeemed — this machine's identity was already known to Brain Portal.");
@@ -517,9 +516,9 @@ public class SetupForm : Form
 				Log($"WARNING: {prereqFailures.Count} prerequisite(s) failed — continuing setup anyway. {prereqEx.Message}");
 			}
 
-			var releaseStager = await ReleaseStager.StageAsync(api, Log);
+			var stageResult = await ReleaseStager.StageAsync(api, Log);
 
-			await ApplyLegacyConfigAsync(api, releaseStager.Staged, localDetails, dbConfig);
+			await ApplyLegacyConfigAsync(api, stageResult.Staged, localDetails, dbConfig);
 
 			if (hasLegacyInstallToRemove)
 			{
@@ -716,11 +715,11 @@ public class SetupForm : Form
 
 		var legacyPath = LegacyConfigWriter.Write(new LegacyConfigOptions
 		{
-			LocalHost = localDetails.Host!,
-			LocalUser = localDetails.User!,
-			LocalPswd = localDetails.Pswd!,
-			LocalDbName = localDetails.DbName!,
-			LocalOnAzure = localDetails.OnAzure!,
+			LocalHost = localDetails.Host,
+			LocalUser = localDetails.User,
+			LocalPswd = localDetails.Pswd,
+			LocalDbName = localDetails.DbName,
+			LocalOnAzure = localDetails.OnAzure,
 			CommonHost = commonHost,
 			CommonUser = commonUser,
 			CommonPswd = commonPswd,
