@@ -34,7 +34,7 @@ public class TrayStartTests
     {
         var marker = "XDG_DATA_HOME=" + Environment.GetEnvironmentVariable("XDG_DATA_HOME") + "\0";
         var installedTray = Path.Combine(GenesisPaths.InstallDir, "EvdeVex.Tray.exe");
-        for (var i = 0; i < 100; i++)
+        for (var i = 0; i < 300; i++)
         {
             foreach (var proc in Directory.GetDirectories("/proc").Where(d => int.TryParse(Path.GetFileName(d), out _)))
             {
