@@ -197,6 +197,38 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public void L3_A_tile_menu_open_while_the_manifest_reloads_leaves_the_next_menu_working()
+    {
+        var till = App("Till");
+        Open(till);
+        Button("Tile view").PerformClick();
+        var first = Find<Panel>(p => p.Tag is StagedRelease);
+        var at = first.PointToScreen(new Point(4, 4));
+        Xdo($"mousemove {at.X} {at.Y} click 3");
+        Assert.True(first.ContextMenuStrip!.Visible);
+        // A sync rewrites the manifest: the refresh timer reloads it and rebuilds the tiles under the open menu.
+        ManifestStore.Write(new List<StagedRelease> { till });
+        for (var i = 0; i < 150 && !first.IsDisposed; i++) Pump(100);
+        Assert.True(first.IsDisposed);
+
+        // Escape, then Rename... on the new tile's menu, in Application.Run as Program runs the picker:
+        // its loop hands keys and clicks to the open menu.
+        OnDialog(d => { All(d).OfType<TextBox>().Single().Text = "Front Till"; All(d).OfType<Button>().First(b => b.Text == "Save").PerformClick(); });
+        Process.Start("xdotool", $"key Escape sleep 0.5 mousemove {at.X} {at.Y} click 3 sleep 0.5 mousemove_relative 20 10 click 1");
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        var closer = new System.Windows.Forms.Timer { Interval = 200 };
+        closer.Tick += (_, _) =>
+        {
+            if (Pref("Till")?.CustomDisplayName is null && DateTime.UtcNow < deadline) return;
+            closer.Dispose();
+            _picker!.Close();
+        };
+        closer.Start();
+        Application.Run(_picker);
+        Assert.Equal("Front Till", Pref("Till")!.CustomDisplayName);
+    }
+
+    [Fact]
     public void L4_Dragging_an_app_onto_another_saves_the_new_order()
     {
         Open(App("Till"), App("Office"), App("Reports"));

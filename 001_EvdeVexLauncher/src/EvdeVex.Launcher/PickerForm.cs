@@ -1163,7 +1163,6 @@ public partial class PickerForm : Form
                 pb.Image?.Dispose();
             }
             var fonts = tile.Controls.OfType<Label>().Select(l => l.Font).ToList();
-            tile.ContextMenuStrip?.Dispose();
             tile.Dispose();
             fonts.ForEach(f => f.Dispose());
         }
